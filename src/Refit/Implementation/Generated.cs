@@ -35,7 +35,7 @@ namespace Refit.Implementation {
     [Lorvivio.ConnectorRefitInternalGenerated.Preserve]
     [Obfuscation(Exclude=true)]
     [EditorBrowsable(EditorBrowsableState.Never)]
-    static class Generated {
+    static class GeneratedLorvivio_Connector {
 
         /// <summary>
         /// Runs once when the module is loaded, because of ModuleInitializer. The body is empty;
@@ -43,7 +43,7 @@ namespace Refit.Implementation {
         /// nested client class.
         /// </summary>
         [ ModuleInitializer]
-        [DynamicDependency(DynamicallyAccessedMemberTypes.All, typeof(Generated))]
+        [DynamicDependency(DynamicallyAccessedMemberTypes.All, typeof(GeneratedLorvivio_Connector))]
         public static void Initialize() {
         }
     
