@@ -94,12 +94,14 @@ namespace Lorvivio.Connector.Pagination
             string url,
             string cursorParam = "cursor",
             string nextCursorPath = "$.next_cursor",
+            string itemsPath = "$.data",
             int pageSize = 20,
             CancellationToken cancellationToken = default)
         {
-            // Only the cursor parameter and its JSON path can be changed. The page-size query
-            // parameter is always named limit.
-            var options = PaginationOptions.CursorBased(cursorParam, "limit", nextCursorPath, pageSize);
+            // The cursor parameter, its JSON path and the items path can be changed; items and the
+            // next cursor come from one body, such as {"data":[...],"next_cursor":"abc"}. The
+            // page-size query parameter is always named limit.
+            var options = PaginationOptions.CursorBased(cursorParam, "limit", nextCursorPath, itemsPath, pageSize);
             return GetAllAsync<T>(url, options, cancellationToken);
         }
 

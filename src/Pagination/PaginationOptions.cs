@@ -141,12 +141,13 @@ public class PaginationOptions
     /// Creates a cursor-based pagination configuration.
     /// </summary>
     public static PaginationOptions CursorBased(string cursorParam = "cursor", string limitParam = "limit",
-        string nextCursorPath = "$.next_cursor", int defaultLimit = 20) => new()
+        string nextCursorPath = "$.next_cursor", string itemsPath = "$.data", int defaultLimit = 20) => new()
     {
         Style = PaginationStyle.CursorBased,
         PageParameter = cursorParam,
         PageSizeParameter = limitParam,
         NextCursorPath = nextCursorPath,
+        ItemsPath = itemsPath,
         DefaultPageSize = defaultLimit
     };
 

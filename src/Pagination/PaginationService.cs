@@ -194,6 +194,7 @@ public class PaginationService
         switch (options.Style)
         {
             case PaginationStyle.PageBased:
+            case PaginationStyle.EmptyPageTermination:
                 int page = options.StartPage + pageCount;
                 url = $"{baseUrl}{separator}{options.PageParameter}={page}&{options.PageSizeParameter}={options.DefaultPageSize}";
                 break;
@@ -267,7 +268,7 @@ public class PaginationService
     /// <summary>
     /// Sources are tried in a fixed order and the first usable one decides: the has-more flag (only
     /// if it parses as a boolean), total count, Link header, next cursor, next URL, then page
-    /// fullness.
+    /// fullness, or for EmptyPageTermination whether the page holds any items.
     /// </summary>
     private bool DetermineHasMore(string content, HttpResponseMessage response, PaginationOptions options, int itemsInPage, int pageCount)
     {
@@ -313,8 +314,11 @@ public class PaginationService
             return !string.IsNullOrEmpty(nextUrl);
         }
 
-        // If we got a full page, assume there might be more
-        return itemsInPage >= options.DefaultPageSize;
+        // Empty-page termination goes on until a page holds no items; otherwise a full page
+        // suggests there might be more
+        return options.Style == PaginationStyle.EmptyPageTermination
+            ? itemsInPage > 0
+            : itemsInPage >= options.DefaultPageSize;
     }
 
     private string? ExtractNextCursor(string content, PaginationOptions options)
