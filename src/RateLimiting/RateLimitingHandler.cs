@@ -26,6 +26,10 @@ public class RateLimitingHandler : DelegatingHandler, IDisposable
     /// same rate.
     /// </summary>
     private readonly ConcurrentDictionary<string, RateLimiter> _limiters = new();
+    /// <summary>
+    /// Requests waiting for a concurrency slot, bounded by MaxQueueSize.
+    /// </summary>
+    private int _queuedRequests;
     private bool _disposed;
 
     /// <summary>
@@ -97,13 +101,31 @@ public class RateLimitingHandler : DelegatingHandler, IDisposable
                 await Task.Delay(waitTime, cancellationToken);
             }
 
-            // Wait for concurrency slot
-            if (!await _concurrencyLimiter.WaitAsync(_options.QueueTimeout, cancellationToken))
+            // Wait for concurrency slot; a request that finds none free joins the queue, unless
+            // MaxQueueSize requests are already waiting.
+            var acquired = _concurrencyLimiter.Wait(0);
+            var queueFull = false;
+            if (!acquired)
             {
-                // Reached when no slot frees within QueueTimeout, 30 s by default. The rate budget
-                // already taken for this attempt is not given back.
+                queueFull = Interlocked.Increment(ref _queuedRequests) > _options.MaxQueueSize;
+                try
+                {
+                    acquired = !queueFull && await _concurrencyLimiter.WaitAsync(_options.QueueTimeout, cancellationToken);
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _queuedRequests);
+                }
+            }
+
+            if (!acquired)
+            {
+                // Reached when the queue is full or no slot frees within QueueTimeout, 30 s by
+                // default. The rate budget already taken for this attempt is not given back.
                 _options.OnRequestRejected?.Invoke(request);
-                throw new RateLimitExceededException("Request timed out waiting for available slot");
+                throw new RateLimitExceededException(queueFull
+                    ? "Request rejected because the queue is full"
+                    : "Request timed out waiting for available slot");
             }
 
             try
@@ -320,7 +342,8 @@ internal class RateLimiter : IDisposable
 
     /// <summary>
     /// Example at 10 per second with 0.4 tokens: 0.6 tokens are missing, so the delay is 0.06 s.
-    /// The balance drops to 0, because the waiting request has claimed the partial token.
+    /// The balance drops to -0.6, because the waiting request has reserved its token, so the next
+    /// waiter is delayed 0.1 s more.
     /// </summary>
     private TimeSpan CalculateTokenBucketDelay()
     {
@@ -333,7 +356,7 @@ internal class RateLimiter : IDisposable
         // Calculate how long until a token is available
         var tokensNeeded = 1 - _tokens;
         var delay = TimeSpan.FromSeconds(tokensNeeded / _options.MaxRequestsPerSecond);
-        _tokens = 0;
+        _tokens -= 1;
 
         return delay;
     }
@@ -363,9 +386,10 @@ internal class RateLimiter : IDisposable
             return TimeSpan.Zero;
         }
 
-        // Calculate when the oldest request will fall out of the window
-        var oldestRequest = _requestTimestamps.Peek();
-        // Example: oldest entry at t = 0, window 1 s, now t = 0.3 s gives 0.7 s. The new entry is
+        // Calculate when the entry maxRequests places before the end of the queue, earlier
+        // waiters' reservations included, will fall out of the window
+        var oldestRequest = _requestTimestamps.ElementAt(_requestTimestamps.Count - maxRequests);
+        // Example: that entry at t = 0, window 1 s, now t = 0.3 s gives 0.7 s. The new entry is
         // then stamped at now plus delay, so it occupies the window from when it actually runs.
         var delay = (oldestRequest + _options.WindowSize) - now;
 
