@@ -149,7 +149,7 @@ public class TelemetryHandler : DelegatingHandler, IDisposable
             {
                 // Request tags are set before the send, so they exist on the span even if the call
                 // throws.
-                EnrichActivityFromRequest(activity, request);
+                await EnrichActivityFromRequestAsync(activity, request, cancellationToken);
             }
 
             if (_options.RecordActiveRequests)
@@ -313,7 +313,7 @@ public class TelemetryHandler : DelegatingHandler, IDisposable
         return tags.ToArray();
     }
 
-    private void EnrichActivityFromRequest(Activity activity, HttpRequestMessage request)
+    private async Task EnrichActivityFromRequestAsync(Activity activity, HttpRequestMessage request, CancellationToken cancellationToken)
     {
         activity.SetTag("http.request.method", request.Method.Method);
         // The full URL goes through SanitizeUrl so query values are not recorded, while url.path
@@ -338,6 +338,16 @@ public class TelemetryHandler : DelegatingHandler, IDisposable
                         string.Join(", ", header.Value));
                 }
             }
+        }
+
+        if (_options.IncludeRequestBody && request.Content is not null)
+        {
+            // The content is buffered first, so reading it here leaves it whole for the send. The
+            // tag holds at most MaxRequestBodySize characters.
+            await request.Content.LoadIntoBufferAsync(cancellationToken);
+            var body = await request.Content.ReadAsStringAsync(cancellationToken);
+            activity.SetTag("http.request.body",
+                body.Length > _options.MaxRequestBodySize ? body[.._options.MaxRequestBodySize] : body);
         }
 
         // Custom tags go on the span as well; SetTag replaces an earlier tag with the same key.
