@@ -7,7 +7,6 @@
  */
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 
 namespace Lorvivio.Connector.Example;
@@ -19,34 +18,19 @@ public record Todo(int Id, string Title);
 public sealed class ExampleApi : IDisposable
 {
     private static readonly Item[] Items = Enumerable.Range(1, 45).Select(i => new Item(i, $"item {i}")).ToArray();
-    private readonly HttpListener _listener = new();
+    private readonly LoopbackServer _server;
     private readonly ConcurrentDictionary<int, Todo> _todos = new();
     private int _nextTodoId;
-    private int _requests;
     private int _limitedCalls;
 
     public ExampleApi()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _listener.Prefixes.Add(Url);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                var context = await _listener.GetContextAsync();
-                Interlocked.Increment(ref _requests);
-                _ = Task.Run(() => AnswerAsync(context));
-            }
-        });
+        _server = new LoopbackServer(AnswerAsync);
     }
 
-    public string Url { get; }
+    public string Url => _server.Url;
 
-    public int Requests => Volatile.Read(ref _requests);
+    public int Requests => _server.Requests;
 
     private async Task AnswerAsync(HttpListenerContext context)
     {
@@ -94,11 +78,8 @@ public sealed class ExampleApi : IDisposable
             body = $"{request.HttpMethod} {path} at {DateTime.UtcNow:HH:mm:ss.fff}";
         }
 
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json";
-        await JsonSerializer.SerializeAsync(context.Response.OutputStream, body, JsonSerializerOptions.Web);
-        context.Response.Close();
+        await LoopbackServer.WriteAsync(context, JsonSerializer.Serialize(body, JsonSerializerOptions.Web), status);
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _server.Dispose();
 }

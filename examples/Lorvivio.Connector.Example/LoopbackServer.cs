@@ -1,14 +1,14 @@
+/*
+ * An HTTP server on 127.0.0.1 and a free port that answers each request with the given handler
+ * and counts the requests it receives. ExampleApi runs on it, and the tests link this file for
+ * their own servers.
+ */
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using Microsoft.Extensions.DependencyInjection;
 
-namespace Lorvivio.Connector.Tests;
+namespace Lorvivio.Connector.Example;
 
-/// <summary>
-/// An HTTP server on 127.0.0.1 and a free port that answers each request with the given handler
-/// and counts the requests it receives.
-/// </summary>
 public sealed class LoopbackServer : IDisposable
 {
     private readonly HttpListener _listener = new();
@@ -30,7 +30,11 @@ public sealed class LoopbackServer : IDisposable
                 Interlocked.Increment(ref _requests);
                 _ = Task.Run(async () =>
                 {
-                    try { await handle(context); context.Response.Close(); }
+                    try
+                    {
+                        await handle(context);
+                        context.Response.Close();
+                    }
                     catch
                     {
                         // A handler that throws drops the connection in the middle of the body.
@@ -46,17 +50,6 @@ public sealed class LoopbackServer : IDisposable
     public string Url { get; }
 
     public int Requests => Volatile.Read(ref _requests);
-
-    /// <summary>
-    /// A client from IHttpClientFactory, registered with the server as base address and the given
-    /// features added to its builder.
-    /// </summary>
-    public HttpClient Client(Action<IHttpClientBuilder> configure)
-    {
-        var services = new ServiceCollection();
-        configure(services.AddHttpClient("test", c => c.BaseAddress = new Uri(Url)));
-        return services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>().CreateClient("test");
-    }
 
     public static async Task WriteAsync(HttpListenerContext context, string body, int status = 200)
     {
