@@ -2,7 +2,8 @@
  * Adds caching, rate limiting, duplicate-request merging and telemetry handlers to a named or
  * typed HttpClient during service registration. Each Add method builds its options object, runs
  * the caller's callback on it right away, registers it as a singleton, and appends a handler
- * factory that resolves those options from the container. AddConnectorFeatures calls these methods
+ * factory that hands that same options object to each handler, so clients registered with
+ * different settings each keep their own. AddConnectorFeatures calls these methods
  * in a fixed order, driven by the switches and callbacks in ConnectorFeaturesOptions. That order
  * decides how the handlers nest around each outgoing request.
  */
@@ -33,21 +34,20 @@ public static class HttpClientBuilderExtensions
 
         // Register options and cache store so they are available via DI and the cached client
         builder.Services.AddSingleton(options);
-        // The container builds the store lazily on first resolve and reads MaxCacheSize from the
-        // captured options, so a callback setting it to 500 yields a MemoryCacheStore(500).
+        // The store is built lazily on first use and reads MaxCacheSize from the captured options,
+        // so a callback setting it to 500 yields a MemoryCacheStore(500) for this client.
+        var store = new Lazy<ICacheStore>(() => new MemoryCacheStore(options.MaxCacheSize));
         builder.Services.AddSingleton<ICacheStore>(sp =>
         {
-            return new MemoryCacheStore(options.MaxCacheSize);
+            return store.Value;
         });
 
         // The factory runs whenever the client's handler chain is built, so each chain gets a
-        // fresh CachingHandler. Because the store is a singleton, cached entries outlive any
+        // fresh CachingHandler. Because the store is built once, cached entries outlive any
         // single handler instance.
         return builder.AddHttpMessageHandler(sp =>
         {
-            var cacheStore = sp.GetRequiredService<ICacheStore>();
-            var cacheOptions = sp.GetRequiredService<CacheOptions>();
-            return new CachingHandler(cacheStore, cacheOptions);
+            return new CachingHandler(store.Value, options);
         });
     }
 
@@ -70,10 +70,9 @@ public static class HttpClientBuilderExtensions
 
         return builder.AddHttpMessageHandler(sp =>
         {
-            var cacheOptions = sp.GetRequiredService<CacheOptions>();
             // The handler takes the cacheStore argument directly rather than resolving
             // ICacheStore, so it always uses the instance passed to this method.
-            return new CachingHandler(cacheStore, cacheOptions);
+            return new CachingHandler(cacheStore, options);
         });
     }
 
@@ -89,12 +88,11 @@ public static class HttpClientBuilderExtensions
 
         builder.Services.AddSingleton(options);
 
-        // Like the caching factory, this creates a new handler per chain from the singleton
-        // options, so every handler instance reads the same settings object.
+        // Like the caching factory, this creates a new handler per chain from this call's
+        // options, so every handler instance of this client reads the same settings object.
         return builder.AddHttpMessageHandler(sp =>
         {
-            var rateLimitOptions = sp.GetRequiredService<RateLimitOptions>();
-            return new RateLimitingHandler(rateLimitOptions);
+            return new RateLimitingHandler(options);
         });
     }
 
@@ -112,8 +110,7 @@ public static class HttpClientBuilderExtensions
 
         return builder.AddHttpMessageHandler(sp =>
         {
-            var dedupeOptions = sp.GetRequiredService<DeduplicationOptions>();
-            return new DeduplicationHandler(dedupeOptions);
+            return new DeduplicationHandler(options);
         });
     }
 
@@ -131,8 +128,7 @@ public static class HttpClientBuilderExtensions
 
         return builder.AddHttpMessageHandler(sp =>
         {
-            var telemetryOptions = sp.GetRequiredService<TelemetryOptions>();
-            return new TelemetryHandler(telemetryOptions);
+            return new TelemetryHandler(options);
         });
     }
 

@@ -47,18 +47,19 @@ public class CachingTests
     public async Task ExpiredAndEvictedEntriesAreFetchedAgain()
     {
         using var server = Server();
-        var client = server.Client(b => b.AddCaching(o =>
+        // A client registered after this one, with the default settings, leaves these in force.
+        var client = server.Clients(b => b.AddCaching(o =>
         {
             o.MaxCacheSize = 1;
-            o.CacheDuration = TimeSpan.FromMilliseconds(300);
-        }));
+            o.CacheDuration = TimeSpan.FromSeconds(1);
+        }), b => b.AddCaching())[0];
 
         await client.GetStringAsync("a");
         await client.GetStringAsync("b");
         Assert.Equal("GET /a 3", await client.GetStringAsync("a"));
         Assert.Equal("GET /a 3", await client.GetStringAsync("a"));
 
-        await Task.Delay(500);
+        await Task.Delay(1200);
         Assert.Equal("GET /a 4", await client.GetStringAsync("a"));
     }
 

@@ -21,7 +21,8 @@ public class DeduplicationTests
     public async Task ConcurrentIdenticalGetsShareOneTrip()
     {
         using var server = Server();
-        var client = server.Client(b => b.AddDeduplication());
+        // A client registered after this one, merging nothing, leaves this one's settings in force.
+        var client = server.Clients(b => b.AddDeduplication(), b => b.AddDeduplication(o => o.Methods.Clear()))[0];
 
         var bodies = await Task.WhenAll(Enumerable.Range(0, 5).Select(_ => client.GetStringAsync("a")));
 

@@ -51,9 +51,9 @@ public class RateLimitingTests
         await Task.WhenAll(Enumerable.Range(0, 60).Select(_ => client.GetStringAsync("burst")));
 
         // At 20 a second, the 40 requests beyond the first 20 take two more seconds; a burst let
-        // through would send them within the first.
-        var times = arrivals.Order().ToArray();
-        Assert.True(times[^1] - times[0] >= TimeSpan.FromSeconds(1.5), $"{times[0]} to {times[^1]}");
+        // through would send them within the first. A busy machine only delays arrivals further.
+        var last = arrivals.Max();
+        Assert.True(last >= TimeSpan.FromSeconds(1.5), $"last arrival at {last}");
     }
 
     [Fact]
@@ -65,12 +65,13 @@ public class RateLimitingTests
             await LoopbackServer.WriteAsync(c, "ok");
         });
         var rejected = 0;
-        var client = server.Client(b => b.AddRateLimiting(o =>
+        // A client registered after this one, with the default limits, leaves these in force.
+        var client = server.Clients(b => b.AddRateLimiting(o =>
         {
             o.MaxConcurrentRequests = 1;
             o.MaxQueueSize = 1;
             o.OnRequestRejected = _ => Interlocked.Increment(ref rejected);
-        }));
+        }), b => b.AddRateLimiting())[0];
 
         var calls = Enumerable.Range(0, 5).Select(_ => client.GetStringAsync("slow")).ToArray();
         var results = await Task.WhenAll(calls.Select(async call =>

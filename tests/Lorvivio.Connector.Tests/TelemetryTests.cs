@@ -61,13 +61,14 @@ public class TelemetryTests
         var (listener, activities) = Listen(name);
         using var _ = listener;
         var body = "{\"name\":\"a rather long body\"}";
-        var client = server.Client(b => b.AddTelemetry(o =>
+        // Both clients in one container, each with its own settings.
+        var clients = server.Clients(b => b.AddTelemetry(o =>
         {
             o.ServiceName = name;
             o.IncludeRequestBody = true;
             o.MaxRequestBodySize = 10;
-        }));
-        var plainClient = server.Client(b => b.AddTelemetry(o => o.ServiceName = name));
+        }), b => b.AddTelemetry(o => o.ServiceName = name));
+        var (client, plainClient) = (clients[0], clients[1]);
 
         await client.PostAsync("items", new StringContent(body));
         await plainClient.PostAsync("items", new StringContent(body));
