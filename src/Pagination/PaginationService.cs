@@ -5,7 +5,8 @@
  * decides whether to continue; then the cursor, body next URL or Link header next URL for the
  * following request is captured. Loop state (page index, items yielded, cursor, next URL) lives
  * inside one enumeration, so the HttpClient and JSON options are the only state shared across
- * calls. Each JSON helper parses the body afresh and turns failures into empty or null results.
+ * calls. A failed page request or a page whose items cannot be read ends the enumeration with that
+ * error. The other JSON helpers parse the body afresh and turn failures into null results.
  */
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -74,27 +75,29 @@ public class PaginationService
                 pageUrl = nextUrl;
             }
 
-            // Fetch current page
-            HttpResponseMessage? response;
+            // Fetch current page; the response is disposed when this pass of the loop ends
+            HttpResponseMessage? response = null;
             try
             {
                 response = await _httpClient.GetAsync(pageUrl, cancellationToken);
                 // A non-success status throws HttpRequestException, which, like a network failure,
-                // ends the stream without an error; other exceptions still propagate.
+                // reaches the caller, so a cut-short result is not taken for the whole.
                 response.EnsureSuccessStatusCode();
             }
             catch (HttpRequestException)
             {
-                break;
+                response?.Dispose();
+                throw;
             }
+            using var pageResponse = response;
 
             string content = await response.Content.ReadAsStringAsync(cancellationToken);
 
             // Extract items from response
             List<T>? items = ExtractItems<T>(content, options);
 
-            // ExtractItems returns an empty list rather than null for unparsable or non-array
-            // bodies, so with StopOnEmptyPage off an empty page still reaches the has-more checks.
+            // ExtractItems returns an empty list rather than null for non-array items, so with
+            // StopOnEmptyPage off an empty page still reaches the has-more checks.
             if (items == null || items.Count == 0)
             {
                 if (options.StopOnEmptyPage && items?.Count == 0)
@@ -233,7 +236,7 @@ public class PaginationService
 
     /// <summary>
     /// Each array element is deserialized on its own; elements that deserialize to null are
-    /// dropped, and any parse or deserialization failure yields an empty list for the whole page.
+    /// dropped, and a parse or deserialization failure is thrown to the caller.
     /// </summary>
     private List<T>? ExtractItems<T>(string content, PaginationOptions options)
     {
@@ -261,7 +264,8 @@ public class PaginationService
         }
         catch
         {
-            return new List<T>();
+            // A page that cannot be read is an error for the caller, not an empty page
+            throw;
         }
     }
 

@@ -56,6 +56,17 @@ public class PaginationTests
     }
 
     [Fact]
+    public async Task FailedLaterPageIsAnErrorNotTheEnd()
+    {
+        using var server = new LoopbackServer(c =>
+            c.Request.QueryString["page"] == "2" ? LoopbackServer.WriteAsync(c, "down", 503) : Serve(c));
+
+        await Assert.ThrowsAsync<HttpRequestException>(
+            () => Client(server).GetAllAsync<Item>("pages").ToArrayAsync().AsTask());
+        Assert.Equal(2, server.Requests);
+    }
+
+    [Fact]
     public async Task CursorHelperPagesUntilTheCursorIsMissing()
     {
         using var server = new LoopbackServer(Serve);
