@@ -39,8 +39,8 @@ namespace Refit.Implementation {
 
         /// <summary>
         /// Runs once when the module is loaded, because of ModuleInitializer. The body is empty;
-        /// DynamicDependency asks the trimmer to keep every member of Generated, including its
-        /// nested client class.
+        /// DynamicDependency asks the trimmer to keep every member of GeneratedLorvivio_Connector,
+        /// including its nested client class.
         /// </summary>
         [ ModuleInitializer]
         [DynamicDependency(DynamicallyAccessedMemberTypes.All, typeof(GeneratedLorvivio_Connector))]
@@ -322,8 +322,8 @@ namespace Lorvivio.ConnectorRefitInternalGenerated {
     using System;
 
     /// <summary>
-    /// Marker attribute placed on Generated and on its nested client. The AttributeUsage list
-    /// allows it on classes, structs, enums, members, interfaces and delegates.
+    /// Marker attribute placed on GeneratedLorvivio_Connector and on its nested client. The
+    /// AttributeUsage list allows it on classes, structs, enums, members, interfaces and delegates.
     /// </summary>
     [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
     [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
